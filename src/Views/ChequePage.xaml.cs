@@ -1,11 +1,61 @@
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using ChequePlusUAE.Next.Models;
+using ChequePlusUAE.Next.Services;
 
 namespace ChequePlusUAE.Next.Views;
 
 public sealed partial class ChequePage : Page
 {
+    private readonly SettingsService _settingsService = new();
+    private readonly BankCatalogService _bankCatalogService = new();
+    private readonly AppLanguage _currentLanguage = AppLanguageService.Current;
+    private AppData _settings = new();
+    private string _activeCompanyId = string.Empty;
+
+    public ChequePage()
+    {
+        InitializeComponent();
+        FlowDirection = _currentLanguage == AppLanguage.Ar ? FlowDirection.RightToLeft : FlowDirection.LeftToRight;
+        BankTemplateCombo.Header = T("قالب الشيك", "Modèle de chèque", "Cheque template");
+        AccountCombo.Header = T("الحساب المرتبط", "Compte lié", "Linked account");
+        AddLinkedAccountBtn.Content = T("إضافة حساب مرتبط", "Ajouter un compte lié", "Add linked account");
+
+        // The picker selects nothing itself, so today's date is selected here.
+        var today = DateTimeOffset.Now;
+        var expiry = CreateExpiryDatePickerControl(FlowDirection, 100, today);
+        SelectComboValue(expiry.Year, today.Year);
+        SelectComboValue(expiry.Month, today.Month);
+        SelectComboValue(expiry.Day, today.Day);
+        ExpiryDateHost.Children.Add(new TextBlock { Text = T("تاريخ الانتهاء", "Date d’expiration", "Expiry date") });
+        ExpiryDateHost.Children.Add(expiry.Panel);
+
+        // One cheque template per bank of the catalog.
+        BankTemplateCombo.ItemsSource = _bankCatalogService.GetBanks(_currentLanguage)
+            .Select(x => new ChequeTemplateChoice { BankCode = x.Code, DisplayName = x.DisplayName })
+            .ToList();
+        BankTemplateCombo.SelectedIndex = 0;
+
+        Loaded += async (_, _) =>
+        {
+            _settings = await _settingsService.LoadAsync(force: true);
+            _activeCompanyId = _settings.ActiveCompanyId;
+            RefreshAccountsByBank();
+        };
+    }
+
+    private sealed class CompanyChoice
+    {
+        public string Id { get; set; } = string.Empty;
+        public string Name { get; set; } = string.Empty;
+    }
+
+    private sealed class ChequeTemplateChoice
+    {
+        public string BankCode { get; set; } = string.Empty;
+        public string DisplayName { get; set; } = string.Empty;
+    }
+
     /// <summary>
     /// One entry in the linked account list. Every string defaults to empty so display code never
     /// meets null.
@@ -31,7 +81,7 @@ public sealed partial class ChequePage : Page
         public override string ToString() => Label;
     }
 
-    private async Task AddLinkedAccountBtn_Click(object sender, RoutedEventArgs e)
+    private async void AddLinkedAccountBtn_Click(object sender, RoutedEventArgs e)
     {
         // Only non-archived companies are offered, sorted by name. If none remain, the user is
         // told to add one and no dialog opens.
@@ -263,4 +313,57 @@ public sealed partial class ChequePage : Page
 
         return (dayCombo, monthCombo, yearCombo, panel);
     }
+
+    private void OnBankTemplateChanged(object sender, SelectionChangedEventArgs e) => RefreshAccountsByBank();
+
+    /// <summary>
+    /// Refills AccountCombo with the linked accounts of the chosen template's bank.
+    /// </summary>
+    private void RefreshAccountsByBank()
+    {
+        var bankCode = (BankTemplateCombo.SelectedItem as ChequeTemplateChoice)?.BankCode ?? string.Empty;
+        AccountCombo.ItemsSource = _settings.Accounts
+            .Where(x => string.Equals(x.BankCode, bankCode, StringComparison.OrdinalIgnoreCase))
+            .Select(x => new AccountChoice
+            {
+                Id = x.Id,
+                DisplayName = string.IsNullOrWhiteSpace(x.AccountNumber) ? x.AccountLabel : $"{x.AccountLabel} — {x.AccountNumber}",
+                AccountLabel = x.AccountLabel,
+                AccountNumber = x.AccountNumber,
+                BankName = x.BankName
+            })
+            .ToList();
+    }
+
+    private async Task ShowPrintDialogAsync(string title, string message)
+    {
+        var dialog = new ContentDialog
+        {
+            XamlRoot = XamlRoot,
+            Title = title,
+            Content = message,
+            CloseButtonText = T("حسنًا", "OK", "OK")
+        };
+        await dialog.ShowAsync();
+    }
+
+    private string T(string arabic, string french, string english) => AppLanguageService.Text(_currentLanguage, arabic, french, english);
+
+    private static List<DatePartChoice> BuildDayChoices(int year, int month) => Enumerable
+        .Range(1, DateTime.DaysInMonth(NormalizeDateYear(year), NormalizeDateMonth(month)))
+        .Select(value => new DatePartChoice { Value = value, Label = value.ToString("00") })
+        .ToList();
+
+    // Items are matched by Value rather than through SelectedValue, which compares boxed numbers.
+    private static int GetComboValue(ComboBox combo, int fallback) => (combo.SelectedItem as DatePartChoice)?.Value ?? fallback;
+
+    private static void SelectComboValue(ComboBox combo, int value) =>
+        combo.SelectedItem = (combo.ItemsSource as IEnumerable<DatePartChoice>)?.FirstOrDefault(x => x.Value == value);
+
+    private static int NormalizeDateYear(int year) => Math.Clamp(year, DateTime.MinValue.Year, DateTime.MaxValue.Year);
+
+    private static int NormalizeDateMonth(int month) => Math.Clamp(month, 1, 12);
+
+    // 31 becomes 30 in April, and 29 February stays only in a leap year.
+    private static int NormalizeDateDay(int year, int month, int day) => Math.Clamp(day, 1, DateTime.DaysInMonth(year, month));
 }

@@ -14,6 +14,33 @@ namespace ChequePlusUAE.Next.Views;
 
 public sealed partial class SettingsPage : Page
 {
+    private readonly SettingsService _service = new();
+    private readonly LanShareService _lanService = new();
+    private readonly AppLanguageService _languageService = new();
+    private AppData _data = new();
+    private bool _isShowingCheckbookDialog;
+    private bool _isShowingResetSettingsDialog;
+
+    public SettingsPage()
+    {
+        InitializeComponent();
+        FlowDirection = AppLanguageService.Current == AppLanguage.Ar ? FlowDirection.RightToLeft : FlowDirection.LeftToRight;
+        LanguageCombo.Header = T("اللغة", "Langue", "Language");
+        // The items follow the order of AppLanguage, so an index is a language.
+        LanguageCombo.ItemsSource = new[] { "العربية", "Français", "English" };
+        LanguageCombo.SelectedIndex = (int)AppLanguageService.Current;
+        // Hooked after the first selection, so only the user's choice is saved.
+        LanguageCombo.SelectionChanged += OnLanguageChanged;
+        CompanyNameBox.Header = T("اسم الشركة", "Nom de la société", "Company name");
+        AddCompanyButton.Content = T("إضافة شركة", "Ajouter une société", "Add company");
+        LanShareToggle.Header = T("مشاركة البيانات عبر الشبكة", "Partage des données sur le réseau", "Share data over the LAN");
+        LanFolderBox.Header = T("المجلد المشترك", "Dossier partagé", "Shared folder");
+        LanBrowseButton.Content = T("استعراض...", "Parcourir...", "Browse...");
+        SaveLanButton.Content = T("حفظ إعدادات المشاركة", "Enregistrer le partage", "Save sharing settings");
+        ResetSettingsButton.Content = T("إعادة ضبط إعدادات البرنامج", "Réinitialiser les paramètres du programme", "Reset program settings");
+        Loaded += async (_, _) => await LoadAllAsync();
+    }
+
     private async void OnEditCheckbook(object sender, RoutedEventArgs e)
     {
         if (sender is not Button button || button.Tag is not string itemId)
@@ -177,4 +204,95 @@ public sealed partial class SettingsPage : Page
         }
     }
 
+    private async Task LoadAllAsync()
+    {
+        _data = await _service.LoadAsync(force: true);
+        CompaniesText.Text = T("الشركات: ", "Sociétés : ", "Companies: ") + (_data.Companies.Count == 0
+            ? "—"
+            : string.Join(" · ", _data.Companies.Select(x => x.Id == _data.ActiveCompanyId ? $"{x.Name} ✓" : x.Name)));
+
+        // Each row's Edit button carries its checkbook's Id for OnEditCheckbook.
+        CheckbooksPanel.Children.Clear();
+        CheckbooksPanel.Children.Add(new TextBlock { Text = T("دفاتر الشيكات", "Chéquiers", "Checkbooks"), FontWeight = Microsoft.UI.Text.FontWeights.SemiBold });
+        foreach (var item in _data.Checkbooks)
+        {
+            var editButton = new Button { Content = T("تعديل", "Modifier", "Edit"), Tag = item.Id };
+            editButton.Click += OnEditCheckbook;
+            var row = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 12 };
+            row.Children.Add(new TextBlock
+            {
+                VerticalAlignment = VerticalAlignment.Center,
+                Text = $"{item.BankName} — {item.CompanyName} · {T("المتبقي", "Restant", "Remaining")}: {item.RemainingLeaves} · {T("التنبيه", "Alerte", "Alert")}: {item.AlertThreshold}"
+            });
+            row.Children.Add(editButton);
+            CheckbooksPanel.Children.Add(row);
+        }
+
+        var programSettings = await _service.LoadProgramSettingsAsync();
+        LanShareToggle.IsOn = programSettings.LanShareEnabled;
+        LanFolderBox.Text = programSettings.LanSharedFolderPath;
+        UpdateLanUiState();
+    }
+
+    private Task RefreshShellNotificationsAsync(bool force) => ShellPage.Current?.RefreshNotificationsAsync(force) ?? Task.CompletedTask;
+
+    private static double ReadFiniteNumberBoxValue(NumberBox box, double fallback) => double.IsFinite(box.Value) ? box.Value : fallback;
+
+    private void UpdateLanUiState()
+    {
+        // The shared folder can be chosen only while sharing is on.
+        LanFolderBox.IsEnabled = LanShareToggle.IsOn;
+        LanBrowseButton.IsEnabled = LanShareToggle.IsOn;
+    }
+
+    private async void OnAddCompanyClicked(object sender, RoutedEventArgs e)
+    {
+        if (!await _service.AddCompanyAsync(CompanyNameBox.Text))
+        {
+            StatusText.Text = T("اكتب اسم الشركة.", "Saisissez le nom de la société.", "Enter the company name.");
+            return;
+        }
+
+        CompanyNameBox.Text = string.Empty;
+        StatusText.Text = T("تمت إضافة الشركة.", "La société a été ajoutée.", "The company was added.");
+        await LoadAllAsync();
+    }
+
+    private async void OnBrowseLanFolderClicked(object sender, RoutedEventArgs e)
+    {
+        var picker = new FolderPicker();
+        picker.FileTypeFilter.Add("*");
+        // An unpackaged app has to hand the picker its window.
+        InitializeWithWindow.Initialize(picker, Microsoft.UI.Win32Interop.GetWindowFromWindowId(XamlRoot.ContentIslandEnvironment.AppWindowId));
+        StorageFolder? folder = await picker.PickSingleFolderAsync();
+        if (folder is not null)
+        {
+            LanFolderBox.Text = folder.Path;
+        }
+    }
+
+    private async void OnSaveLanClicked(object sender, RoutedEventArgs e)
+    {
+        await _service.SaveProgramSettingsAsync(new ProgramSettings
+        {
+            LanShareEnabled = LanShareToggle.IsOn,
+            LanSharedFolderPath = LanFolderBox.Text.Trim()
+        });
+        // Applied at once, so the data file follows the new settings without a restart.
+        await _lanService.ApplyStartupSettingsAsync();
+        ShellPage.Current?.RefreshDataSourceIndicator();
+        await LoadAllAsync();
+        await RefreshShellNotificationsAsync(true);
+        StatusText.Text = LanShareToggle.IsOn && LanShareService.SharedDataFolder is null
+            ? T("تم الحفظ، لكن المجلد غير موجود: البيانات تبقى على هذا الكمبيوتر.", "Enregistré, mais le dossier est introuvable : les données restent sur cet ordinateur.", "Saved, but the folder does not exist: data stays on this computer.")
+            : T("تم حفظ إعدادات المشاركة.", "Les paramètres de partage sont enregistrés.", "Sharing settings saved.");
+    }
+
+    private async void OnLanguageChanged(object sender, SelectionChangedEventArgs e)
+    {
+        await _languageService.SaveAsync((AppLanguage)LanguageCombo.SelectedIndex);
+        StatusText.Text = T("تم حفظ اللغة، وستُطبق عند التشغيل القادم.", "La langue est enregistrée et s’appliquera au prochain démarrage.", "The language was saved and applies at the next start.");
+    }
+
+    private string T(string arabic, string french, string english) => AppLanguageService.Text(AppLanguageService.Current, arabic, french, english);
 }

@@ -1,0 +1,8 @@
+namespace ChequePlusUAE.Next.Models;
+
+public enum AppLanguage
+{
+    Ar,
+    Fr,
+    En
+}
