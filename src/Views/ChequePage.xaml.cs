@@ -291,23 +291,21 @@ public sealed partial class ChequePage : Page
 
         panel.Children.Add(dayCombo);
 
-        var dash1 = new TextBlock
+        panel.Children.Add(new TextBlock
         {
             Text = "—",
             VerticalAlignment = VerticalAlignment.Center,
             FontWeight = Microsoft.UI.Text.FontWeights.Bold
-        };
-        panel.Children.Add(dash1);
+        });
 
         panel.Children.Add(monthCombo);
 
-        var dash2 = new TextBlock
+        panel.Children.Add(new TextBlock
         {
             Text = "—",
             VerticalAlignment = VerticalAlignment.Center,
             FontWeight = Microsoft.UI.Text.FontWeights.Bold
-        };
-        panel.Children.Add(dash2);
+        });
 
         panel.Children.Add(yearCombo);
 
