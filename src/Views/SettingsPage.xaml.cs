@@ -191,7 +191,7 @@ public sealed partial class SettingsPage : Page
         }
     }
 
-    private async void OnLanShareSettingsChanged(object sender, RoutedEventArgs e)
+    private void OnLanShareSettingsChanged(object sender, RoutedEventArgs e)
     {
         try
         {
